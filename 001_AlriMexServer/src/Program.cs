@@ -3,9 +3,8 @@ using AlriMex.Core;
 using AlriMex.Core.Audit;
 using AlriMex.Core.Model;
 using AlriMex.Core.Security;
-using AlriMex.Generators.C;
+using AlriMex.Generators.CSharp;
 using AlriMex.Generators.Catalog;
-using AlriMex.Generators.JavaScript;
 using AlriMex.Recorder;
 
 namespace AlriMex.Server;

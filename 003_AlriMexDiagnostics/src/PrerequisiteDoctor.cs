@@ -77,7 +77,7 @@ public static partial class PrerequisiteDoctor
             // A browser family that is simply not installed is downgraded to a warning; any other
             // Missing result, such as a driver mismatch, stays Missing and counts against
             // readiness.
-            seleniumBrowsers.AddRange(Prerequisites.CheckSeleniumBrowser(family)
+            seleniumBrowsers.AddRange(Prerequisites.CheckSeleniumBrowser(family, null)
                 .Select(r => r with { Status = r.Status == CheckStatus.Missing && r.Found == "not installed" ? CheckStatus.Warning : r.Status }));
         }
 
@@ -86,7 +86,7 @@ public static partial class PrerequisiteDoctor
         {
             // Every Playwright browser gap becomes a warning, so this section never adds to
             // MissingCount.
-            playwright.AddRange(Prerequisites.CheckPlaywrightBrowser(b, playwrightBaseDir, exeOnly: false).Select(r =>
+            playwright.AddRange(Prerequisites.CheckPlaywrightBrowser(b, playwrightBaseDir, headless: false).Select(r =>
                 r.Status == CheckStatus.Missing ? r with { Status = CheckStatus.Warning } : r)); // not installed == optional until replay needs it
         }
 

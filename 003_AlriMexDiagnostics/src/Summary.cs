@@ -1,6 +1,11 @@
 namespace AlriMex.Diagnostics;
 
 /// <summary>
+/// Only Missing blocks a run; a Warning is reported and the run goes on.
+/// </summary>
+public enum CheckStatus { Ok, Warning, Missing }
+
+/// <summary>
 /// Fix defaults to empty when a check has no suggestion.
 /// </summary>
 public sealed record PrerequisiteResult(string Name, CheckStatus Status, string Found, string Fix = "");

@@ -108,12 +108,12 @@ public sealed class GenerationService
         {
             foreach (var g in generated)
             {
-                var command = _registry.Find(g.Language, g.Framework).BuildCommand;
+                var command = _registry.Find(g.Language, g.Framework)!.BuildCommand;
                 if (command is null) continue;
                 // Builds run with a five-minute limit each, sequentially, in the project folder; a
                 // tool that cannot start yields a failed build rather than an exception, so one
                 // missing toolchain does not abort the export.
-                var (ok, output) = RunProcess(command.Value.fileName, command.Value.arguments, Path.Combine(root, g.RelativePath), TimeSpan.FromMinutes(5));
+                var (ok, output) = RunProcess(command.Value.Program, command.Value.Args, Path.Combine(root, g.RelativePath), TimeSpan.FromMinutes(5));
                 g.BuildSucceeded = ok;
                 // Only the last 4000 characters are kept, since compiler errors usually appear at
                 // the end; the tail goes into the validation report for failed builds.

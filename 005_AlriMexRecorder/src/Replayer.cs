@@ -33,9 +33,9 @@ public sealed class Replayer
         // Secret references in the chosen test case are checked before launch, so a missing secret
         // blocks the run instead of failing mid-workflow. The project file label is only built
         // when a project file is known.
-        precheck.AddRange(data.Values.Where(v => v.SecretRef is not null).Select(v => Prerequisites.CheckSecret(v.SecretRef,
+        precheck.AddRange(data.Values.Where(v => v.SecretRef is not null).Select(v => Prerequisites.CheckSecret(v.SecretRef!,
             options.ProjectFile == null ? null : $"{options.ProjectFile} (test case {data.Id}, parameter {v.Parameter})")));
-        var blocked = precheck.Where(r => r.Status == CheckStatus.Fail).ToList();
+        var blocked = precheck.Where(r => r.Status == CheckStatus.Missing).ToList();
         // Any failed prerequisite stops the run with status "blocked" and no browser started; each
         // message carries what was found and how to fix it.
         if (blocked.Count > 0)
@@ -136,8 +136,8 @@ public sealed class Replayer
                     var pageAlias = step.Target is not null ? step.Context.PageAlias : current;
                     // SwitchTab overrides the recorded page alias with its literal target,
                     // defaulting to "main".
-                    if (step.Action == StepAction.SwitchTab) current = step.Literal ?? "main";
-                    if (step.Action == StepAction.SwitchTab) pageAlias = current;
+                    if (step.Action == StepAction.SwitchPage) current = step.Literal ?? "main";
+                    if (step.Action == StepAction.SwitchPage) pageAlias = current;
                     // A step aimed at a tab that was closed or never opened fails here as an
                     // ordinary step failure.
                     if (!pages.TryGetValue(pageAlias, out var page)) throw new PlaywrightException($"Page alias '{pageAlias}' is not open.");
@@ -151,15 +151,15 @@ public sealed class Replayer
                         {
                             // The first step always opens the environment's start path, whatever
                             // literal it recorded; later Open steps use their literal, or "/".
-                            case StepAction.Open: await page.GotoAsync(Combine(env, i == 0 ? env.StartPath : step.Literal ?? "/")); break;
-                            case StepAction.Back: await page.GoBackAsync(); break;
-                            case StepAction.Forward: await page.GoForwardAsync(); break;
-                            case StepAction.Refresh: await page.ReloadAsync(); break;
+                            case StepAction.Navigate: await page.GotoAsync(Combine(env, i == 0 ? env.StartPath : step.Literal ?? "/")); break;
+                            case StepAction.GoBack: await page.GoBackAsync(); break;
+                            case StepAction.GoForward: await page.GoForwardAsync(); break;
+                            case StepAction.Reload: await page.ReloadAsync(); break;
                             case StepAction.Click: await a!.ClickAsync(); break;
                             case StepAction.DoubleClick: await a!.DblClickAsync(); break;
                             case StepAction.RightClick: await a!.ClickAsync(new LocatorClickOptions { Button = MouseButton.Right }); break;
                             case StepAction.Hover: await a!.HoverAsync(); break;
-                            case StepAction.ScrollTo: await a!.ScrollIntoViewIfNeededAsync(); break;
+                            case StepAction.Scroll: await a!.ScrollIntoViewIfNeededAsync(); break;
                             case StepAction.Fill: await a!.FillAsync(text ?? ""); break;
                             // Several options are separated by ';' and matched by visible label,
                             // not value.
@@ -167,12 +167,12 @@ public sealed class Replayer
                             case StepAction.Upload: await a!.SetInputFilesAsync(text ?? ""); break;
                             case StepAction.Check: await a!.CheckAsync(); break;
                             case StepAction.Uncheck: await a!.UncheckAsync(); break;
-                            case StepAction.PressKey:
+                            case StepAction.Press:
                                 if (a is null) await page.Keyboard.PressAsync(step.Literal ?? "Enter"); else await a.PressAsync(step.Literal ?? "Enter");
                                 break;
                             // Later steps without a target fall back to "main" after the tab
                             // closes.
-                            case StepAction.CloseTab:
+                            case StepAction.ClosePage:
                                 await page.CloseAsync();
                                 pages.Remove(pageAlias);
                                 current = "main";
@@ -180,7 +180,7 @@ public sealed class Replayer
                             case StepAction.Assert: await AssertAsync(page, a!, step, data); break;
                             // These steps do their work elsewhere: dialogs are armed one step
                             // earlier, and tab switching happens above.
-                            case StepAction.AcceptDialog: case StepAction.DismissDialog: case StepAction.SwitchTab: break;
+                            case StepAction.AcceptDialog: case StepAction.DismissDialog: case StepAction.SwitchPage: break;
                             default: throw new NotSupportedException($"Replay of {step.Action} is not supported yet.");
                         }
                     }
@@ -266,7 +266,7 @@ public sealed class Replayer
         if (ordered.Count == 0) throw new PlaywrightException($"Element '{target.Key}' has no Playwright locator.");
 
         // Assertions on "nothing matched" must stay deterministic — don't heal those.
-        if (step.Assertion?.Kind is AssertionKind.Hidden or AssertionKind.Count)
+        if (step.Assertion?.Kind is AssertionKind.Hidden or AssertionKind.CountEquals)
         {
             // Hidden and Count assertions may legitimately match zero elements, so waiting for an
             // element would fail them; the primary locator is used as is.
@@ -274,7 +274,7 @@ public sealed class Replayer
             return Build(page, step.Context.FrameChain, ordered[0]);
         }
 
-        Microsoft.Playwright.TimeoutException? last = null;
+        TimeoutException? last = null;
         for (var i = 0; i < ordered.Count; i++)
         {
             var locator = Build(page, step.Context.FrameChain, ordered[i]);
@@ -290,7 +290,7 @@ public sealed class Replayer
                     result.Healing = $"Primary {ordered[0]} failed; used {ordered[i]} (confidence {ordered[i].Score}/100). Review and accept in the locator inspector.";
                 return locator;
             }
-            catch (Microsoft.Playwright.TimeoutException ex)
+            catch (TimeoutException ex)
             {
                 last = ex;
                 // The first locator tried is kept for the failure report when every candidate
@@ -323,7 +323,7 @@ public sealed class Replayer
         var expected = Expected(a.Expected, data);
         switch (a.Kind)
         {
-            case AssertionKind.Exists: await Microsoft.Playwright.Assertions.Expect(locator).ToBeVisibleAsync(); break;
+            case AssertionKind.Visible: await Microsoft.Playwright.Assertions.Expect(locator).ToBeVisibleAsync(); break;
             case AssertionKind.Hidden: await Microsoft.Playwright.Assertions.Expect(locator).ToBeHiddenAsync(); break;
             case AssertionKind.Enabled: await Microsoft.Playwright.Assertions.Expect(locator).ToBeEnabledAsync(); break;
             case AssertionKind.Disabled: await Microsoft.Playwright.Assertions.Expect(locator).ToBeDisabledAsync(); break;
@@ -333,7 +333,7 @@ public sealed class Replayer
             case AssertionKind.ValueEquals: await Microsoft.Playwright.Assertions.Expect(locator).ToHaveValueAsync(expected); break;
             case AssertionKind.AttributeEquals: await Microsoft.Playwright.Assertions.Expect(locator).ToHaveAttributeAsync(a.Attribute ?? "", expected); break;
             // A non-numeric expected count throws FormatException, failing the step.
-            case AssertionKind.Count: await Microsoft.Playwright.Assertions.Expect(locator).ToHaveCountAsync(int.Parse(expected)); break;
+            case AssertionKind.CountEquals: await Microsoft.Playwright.Assertions.Expect(locator).ToHaveCountAsync(int.Parse(expected)); break;
             // The expected text is escaped and matched case-insensitively anywhere in the URL, so
             // "Order?id=1" matches literally.
             case AssertionKind.UrlContains: await Microsoft.Playwright.Assertions.Expect(page).ToHaveURLAsync(new System.Text.RegularExpressions.Regex(System.Text.RegularExpressions.Regex.Escape(expected), System.Text.RegularExpressions.RegexOptions.IgnoreCase)); break;

@@ -34,7 +34,7 @@ public sealed partial class StepBuilder
     /// Names a page from its last title segment ("Demo Shop — Cart" → "Cart"), falling back
     /// to the first heading, then the URL path.
     /// </summary>
-    public static string PageNameFrom(string title, string heading, string url)
+    public static string PageNameFrom(string title, string? heading, string url)
     {
         if (!string.IsNullOrWhiteSpace(title))
         {
@@ -86,7 +86,7 @@ public sealed partial class StepBuilder
         // The classifier runs without a value here, so only the input type and hints decide;
         // BindParameter may later mark the target sensitive once a value is known.
         target.Sensitive = SensitiveDataClassifier.Classify(
-            e.InputType, e.SensitiveHints, value: null) != Sensitivity.Public;
+            e.InputType, e.SensitiveHints, value: null) != Sensitivity.None;
 
         LocatorRanker.Apply(target);
 
@@ -117,10 +117,10 @@ public sealed partial class StepBuilder
     /// value as data; sensitive inputs are stored as a redacted secret reference.
     /// </summary>
     public ParameterBinding BindParameter(
-        ElementTarget target, CapturedElement e, string value, bool redacted)
+        ElementTarget target, CapturedElement e, string? value, bool redacted)
     {
         var sensitivity = redacted
-            ? Sensitivity.Sensitive
+            ? Sensitivity.Secret
             : SensitiveDataClassifier.Classify(e.InputType, e.SensitiveHints, value);
 
         // The parameter name comes from the key after its first dot, so "cart.promoCode" yields
@@ -146,7 +146,7 @@ public sealed partial class StepBuilder
                 _ => "string",
             },
             Sensitivity = sensitivity,
-            Mask = sensitivity != Sensitivity.Public,
+            Mask = sensitivity != Sensitivity.None,
         };
 
         // Any earlier entry for this name is dropped first, so the data case holds one value per
@@ -154,17 +154,17 @@ public sealed partial class StepBuilder
         DataCase.Values.RemoveAll(v => v.Parameter == name);
         // Sensitive values are never stored; only a secret reference derived from the parameter
         // name is kept.
-        DataCase.Values.Add(sensitivity != Sensitivity.Sensitive
+        DataCase.Values.Add(sensitivity != Sensitivity.Secret
             ? new DataValue { Parameter = name, Value = value ?? "" }
             : new DataValue { Parameter = name, SecretRef = SensitiveDataClassifier.SecretRefFor(name) });
 
         // DataType is set after the data value is written, so a secret overrides the type chosen
         // from the input type.
-        if (sensitivity == Sensitivity.Sensitive) binding.DataType = "secret";
+        if (sensitivity == Sensitivity.Secret) binding.DataType = "secret";
 
         // Sensitivity only ever widens: a target already marked sensitive stays so, even when this
         // value is classified as public.
-        target.Sensitive = target.Sensitive || sensitivity != Sensitivity.Public;
+        target.Sensitive = target.Sensitive || sensitivity != Sensitivity.None;
         return binding;
     }
 
@@ -176,7 +176,7 @@ public sealed partial class StepBuilder
     {
         var p = Sanitizer.ToPascalIdentifier(
             target.Key[(target.Key.IndexOf('.') + 1)..], "Element");
-        TestStep step = new() { Action = StepAction.Assertion, Target = target, PageName = pageName };
+        TestStep step = new() { Action = StepAction.Assert, Target = target, PageName = pageName };
 
         // The checked assertion is made only for a true Checked value; false or null falls through
         // to the next checks.
@@ -195,7 +195,7 @@ public sealed partial class StepBuilder
             // The value and text checks share the "expected" + name parameter, so a later
             // assertion on the same element replaces the earlier expected value.
             SetData(pname, evt.Value);
-            step.Assertion = new Assertion { Kind = AssertionKind.Value, Expected = "${" + pname + "}" };
+            step.Assertion = new Assertion { Kind = AssertionKind.ValueEquals, Expected = "${" + pname + "}" };
             step.Description = $"Verify {target.Description} has the expected value";
             return step;
         }
@@ -204,7 +204,7 @@ public sealed partial class StepBuilder
         {
             var pname = "expected" + p;
             SetData(pname, evt.Text);
-            step.Assertion = new Assertion { Kind = AssertionKind.Text, Expected = "${" + pname + "}" };
+            step.Assertion = new Assertion { Kind = AssertionKind.TextEquals, Expected = "${" + pname + "}" };
             step.Description = $"Verify {target.Description} shows the expected text";
             return step;
         }
@@ -228,11 +228,11 @@ public sealed partial class StepBuilder
             StepAction.DoubleClick => "Double-click " + target?.Description,
             StepAction.RightClick => "Right-click " + target?.Description,
             StepAction.Fill => "Enter " + target?.Description,
-            StepAction.SelectOption => "Choose " + target?.Description,
+            StepAction.Select => "Choose " + target?.Description,
             StepAction.Check => "Tick " + target?.Description,
             StepAction.Uncheck => "Untick " + target?.Description,
             StepAction.Upload => "Upload a file to " + target?.Description,
-            StepAction.Keyboard => target is null ? "Press " + keys : "Press " + keys + " in " + target.Description,
+            StepAction.Press => target is null ? "Press " + keys : "Press " + keys + " in " + target.Description,
             _ => action.ToString(),
         };
 
@@ -267,14 +267,14 @@ public sealed partial class StepBuilder
     /// <summary>
     /// Ids that the ranker judges unstable are skipped so they do not become names or descriptions.
     /// </summary>
-    private static string StableId(string id) =>
+    private static string? StableId(string id) =>
         id.Length > 0 && LocatorRanker.AssessStability(id).Item1 ? id : null;
 
     /// <summary>The first non-empty value, trimmed (empty when none).</summary>
-    private static string FirstNonEmpty(params string[] values) =>
+    private static string FirstNonEmpty(params string?[] values) =>
         values.FirstOrDefault(v => !string.IsNullOrWhiteSpace(v))?.Trim() ?? "";
 
-    private static string NullIfEmpty(string s) => s.Length > 0 ? s : null;
+    private static string? NullIfEmpty(string s) => s.Length > 0 ? s : null;
 
     [GeneratedRegex(@"\s+[—–|:-]\s+")]
     private static partial Regex TitleSeparatorRegex();

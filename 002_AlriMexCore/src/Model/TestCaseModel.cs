@@ -27,7 +27,9 @@ public enum StepAction {
   /// </summary>
   Navigate, Click, DoubleClick, RightClick, Hover, Fill, Press, Check, Uncheck, Select,
   Upload, Download, AcceptDialog, DismissDialog, SwitchPage, ClosePage, GoBack, GoForward,
-  Reload, Scroll, Assert, LongPress, Swipe, HideKeyboard, SwitchContext
+  Reload, Scroll, Assert, LongPress, Swipe, HideKeyboard, SwitchContext,
+  /// <summary>A catalogue pseudo-step: an element seen by a scan, used only for the locator data.</summary>
+  Observe
 }
 
 /// <summary>

@@ -29,7 +29,7 @@ public sealed class AppiumCSharpGenerator : CSharpGeneratorBase
     /// </summary>
     protected override string PreflightCall => "MobileSettings.Current.Platform == \"ios\" ? new List<PrerequisiteResult> { Prerequisites.CheckAppium(MobileSettings.Current.AppiumUrl) } :Prerequisites.CheckAndroid(MobileSettings.Current.AppiumUrl, MobileSettings.Current.DeviceName, MobileSettings.Current.AppPath)";
 
-    protected override IReadOnlyList<(string Id, string Version)> Packages =>
+    protected override IReadOnlyList<(string Name, string Version)> Packages =>
     [
         ("Microsoft.NET.Test.Sdk", "18.11.0"),
         ("NUnit", "4.6.1"),

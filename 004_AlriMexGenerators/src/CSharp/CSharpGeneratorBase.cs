@@ -36,13 +36,13 @@ public abstract class CSharpGeneratorBase : IProjectGenerator
     protected abstract string PreflightCall { get; }
 
     /// <summary>NuGet packages of the generated project, as (package, version).</summary>
-    protected abstract IReadOnlyList<(string Package, string Version)> Packages { get; }
+    protected abstract IReadOnlyList<(string Name, string Version)> Packages { get; }
 
     /// <summary>Engine key of the concrete generator.</summary>
     protected abstract string EngineKey { get; }
 
     public string Id => $"csharp-{Framework}@1.0.0";
-    public (string Program, string[] Arguments)? BuildCommand => ("dotnet", ["build", "--nologo", "-v", "q"]);
+    public (string Program, string[] Args)? BuildCommand => ("dotnet", ["build", "--nologo", "-v", "q"]);
 
     public abstract string Framework { get; }
 
@@ -136,9 +136,9 @@ public abstract class CSharpGeneratorBase : IProjectGenerator
 
     private static readonly HashSet<StepAction> PageActions =
     [
-        StepAction.LeftClick, StepAction.DoubleClick, StepAction.RightClick, StepAction.HoverOver,
-        StepAction.EnterText, StepAction.PressKeys, StepAction.CheckBox, StepAction.UncheckBox,
-        StepAction.SelectFromList, StepAction.SelectFileForUpload, StepAction.ScrollToView,
+        StepAction.Click, StepAction.DoubleClick, StepAction.RightClick, StepAction.Hover,
+        StepAction.Fill, StepAction.Press, StepAction.Check, StepAction.Uncheck,
+        StepAction.Select, StepAction.Upload, StepAction.Scroll,
         StepAction.LongPress,
     ];
 
@@ -170,12 +170,12 @@ public abstract class CSharpGeneratorBase : IProjectGenerator
 
             var (verb, argName) = step.Action switch
             {
-                StepAction.EnterText => ("Enter", "value"),
-                StepAction.SelectFromList => ("Choose", "option"),
-                StepAction.SelectFileForUpload => ("Upload", "fileName"),
-                StepAction.PressKeys => ("PressKeyIn", "keys"),
-                StepAction.HoverOver => ("HoverOver", null),
-                StepAction.ScrollToView => ("ScrollTo", null),
+                StepAction.Fill => ("Enter", "value"),
+                StepAction.Select => ("Choose", "option"),
+                StepAction.Upload => ("Upload", "fileName"),
+                StepAction.Press => ("PressKeyIn", "keys"),
+                StepAction.Hover => ("HoverOver", null),
+                StepAction.Scroll => ("ScrollTo", null),
                 _ => (step.Action.ToString(), null), // click/double-click/right-click/long-press/check/uncheck
             };
             var methodName = verb + baseName;
@@ -187,7 +187,7 @@ public abstract class CSharpGeneratorBase : IProjectGenerator
 
             // A method is sensitive if either the element or the step's parameter is. Only
             // EnterText passes this on, as "sensitive: true".
-            var sensitive = step.Target.Sensitive || step.Parameter?.Sensitivity == Sensitivity.Sensitive;
+            var sensitive = step.Target.Sensitive || step.Parameter?.Sensitivity == Sensitivity.Secret;
             var method = new PageMethod(methodName, key, step.Action, argName, sensitive,
                 $"{step.Action} — {step.Target.Description}");
             plan.Methods.Add(method);
@@ -218,18 +218,18 @@ public abstract class CSharpGeneratorBase : IProjectGenerator
             var key = Sanitizer.CSharpLiteral(method.ElementKey);
             var body = method.Action switch
             {
-                StepAction.LeftClick => $"session.{A("Click")}({key})",
+                StepAction.Click => $"session.{A("Click")}({key})",
                 StepAction.DoubleClick => $"session.{A("DoubleClick")}({key})",
                 StepAction.RightClick => $"session.{A("RightClick")}({key})",
-                StepAction.HoverOver => $"session.{A("Hover")}({key})",
-                StepAction.ScrollToView => $"session.{A("ScrollTo")}({key})",
+                StepAction.Hover => $"session.{A("Hover")}({key})",
+                StepAction.Scroll => $"session.{A("ScrollTo")}({key})",
                 StepAction.LongPress => $"session.{A("LongPress")}({key})",
-                StepAction.CheckBox => $"session.{A("Check")}({key})",
-                StepAction.UncheckBox => $"session.{A("Uncheck")}({key})",
-                StepAction.EnterText => $"session.{A("Fill")}({key}, value{(method.Sensitive ? ", sensitive: true" : "")})",
-                StepAction.SelectFromList => $"session.{A("Select")}({key}, option)",
-                StepAction.SelectFileForUpload => $"session.{A("Upload")}({key}, fileName)",
-                StepAction.PressKeys => $"session.{A("Press")}({key}, keys)",
+                StepAction.Check => $"session.{A("Check")}({key})",
+                StepAction.Uncheck => $"session.{A("Uncheck")}({key})",
+                StepAction.Fill => $"session.{A("Fill")}({key}, value{(method.Sensitive ? ", sensitive: true" : "")})",
+                StepAction.Select => $"session.{A("Select")}({key}, option)",
+                StepAction.Upload => $"session.{A("Upload")}({key}, fileName)",
+                StepAction.Press => $"session.{A("Press")}({key}, keys)",
                 _ => throw new NotSupportedException(method.Action.ToString()),
             };
             var signature = method.ArgName is null ? "" : "string " + method.ArgName;
@@ -341,7 +341,7 @@ public abstract class CSharpGeneratorBase : IProjectGenerator
             // This lookup needs PlanPages to have run with the same filter and the same class-name
             // rule. Otherwise the indexers throw KeyNotFoundException.
             var method = pages[pageClass].ByStep[(step.Target.Key, step.Action)];
-            var arg = method.ArgName is null ? "" : step.Action == StepAction.PressKeys
+            var arg = method.ArgName is null ? "" : step.Action == StepAction.Press
                 ? Sanitizer.CSharpLiteral(step.Literal ?? "Enter")
                 : Value(step);
             call = $"{Var(pageClass)}.{A(method.Name)}({arg})";
@@ -350,25 +350,25 @@ public abstract class CSharpGeneratorBase : IProjectGenerator
         {
             call = step.Action switch
             {
-                StepAction.OpenSite when isFirst => $"Session.{A(StartMethod)}()",
-                StepAction.OpenSite => $"Session.{A("NavigateTo")}({Sanitizer.CSharpLiteral(step.Literal ?? "/")})",
+                StepAction.Navigate when isFirst => $"Session.{A(StartMethod)}()",
+                StepAction.Navigate => $"Session.{A("NavigateTo")}({Sanitizer.CSharpLiteral(step.Literal ?? "/")})",
                 StepAction.HideKeyboard => $"Session.{A("HideKeyboard")}()",
                 StepAction.Swipe => $"Session.{A("Swipe")}({Sanitizer.CSharpLiteral(step.Literal ?? "up")})",
                 StepAction.GoBack => $"Session.{A("GoBack")}()",
                 StepAction.GoForward => $"Session.{A("GoForward")}()",
                 StepAction.Reload => $"Session.{A("Reload")}()",
-                StepAction.PressKeys => $"Session.{A("Press")}(null, {Sanitizer.CSharpLiteral(step.Literal ?? "Enter")})",
+                StepAction.Press => $"Session.{A("Press")}(null, {Sanitizer.CSharpLiteral(step.Literal ?? "Enter")})",
                 StepAction.AcceptDialog => IsAsync
                     ? $"Session.AssertDialogHandledAsync()"
                     : $"Session.AcceptDialog({Sanitizer.CSharpLiteral(step.Literal)})",
                 StepAction.DismissDialog => IsAsync
                     ? $"Session.AssertDialogHandledAsync()"
                     : "Session.DismissDialog()",
-                StepAction.SwitchToPage => IsAsync
+                StepAction.SwitchPage => IsAsync
                     ? $"{{ Session.SwitchToPage({Sanitizer.CSharpLiteral(step.Literal ?? "main")}); return Task.CompletedTask; }}"
                     : $"Session.SwitchToPage({Sanitizer.CSharpLiteral(step.Literal ?? "main")})",
-                StepAction.CloseCurrentPage => $"Session.{A("ClosePage")}({Sanitizer.CSharpLiteral(step.Literal ?? step.Context.PageAlias)})",
-                StepAction.Verify => EmitAssertion(step),
+                StepAction.ClosePage => $"Session.{A("ClosePage")}({Sanitizer.CSharpLiteral(step.Literal ?? step.Context.PageAlias)})",
+                StepAction.Assert => EmitAssertion(step),
                 _ => throw new NotSupportedException($"Step {step.Number}: action {step.Action} needs a target element."),
             };
         }
@@ -407,11 +407,11 @@ public abstract class CSharpGeneratorBase : IProjectGenerator
 
         return assertion.Kind switch
         {
-            AssertionKind.IsVisible => $"Session.{A("AssertVisible")}({NeedKey()})",
-            AssertionKind.IsHidden => $"Session.{A("AssertHidden")}({NeedKey()})",
-            AssertionKind.IsEnabled => $"Session.{A("AssertEnabled")}({NeedKey()})",
-            AssertionKind.IsDisabled => $"Session.{A("AssertDisabled")}({NeedKey()})",
-            AssertionKind.IsChecked => $"Session.{A("AssertChecked")}({NeedKey()})",
+            AssertionKind.Visible => $"Session.{A("AssertVisible")}({NeedKey()})",
+            AssertionKind.Hidden => $"Session.{A("AssertHidden")}({NeedKey()})",
+            AssertionKind.Enabled => $"Session.{A("AssertEnabled")}({NeedKey()})",
+            AssertionKind.Disabled => $"Session.{A("AssertDisabled")}({NeedKey()})",
+            AssertionKind.Checked => $"Session.{A("AssertChecked")}({NeedKey()})",
             AssertionKind.TextEquals => $"Session.{A("AssertTextEquals")}({NeedKey()}, {expected})",
             AssertionKind.TextContains => $"Session.{A("AssertTextContains")}({NeedKey()}, {expected})",
             AssertionKind.ValueEquals => $"Session.{A("AssertValueEquals")}({NeedKey()}, {expected})",

@@ -19,18 +19,18 @@ public sealed class CSharpPlaywrightLibrary : LibraryWriter
         : $"page{string.Concat(e.Frames.Select(f => $".FrameLocator({LanguageSupport.CSharp(f)})"))}.Locator(\":root\")";
 
     /// <summary>The continuation of a locator after Root(e): chained getters/locator calls.</summary>
-    public static string Chain(LocatorCandidate c) => string.Concat(CatalogModel.Steps(c).Select(s => s.Verb switch
+    public static string Chain(LocatorCandidate c) => string.Concat(CatalogModel.Steps(c).Select(s => s.Kind switch
     {
-        "role" => Role(s.Arg),
-        "label" => $".GetByLabel({LanguageSupport.CSharp(s.Arg)}, new() {{ Exact = true }})",
-        "placeholder" => $".GetByPlaceholder({LanguageSupport.CSharp(s.Arg)}, new() {{ Exact = true }})",
-        "text" => $".GetByText({LanguageSupport.CSharp(s.Arg)}, new() {{ Exact = true }})",
-        "altText" => $".GetByAltText({LanguageSupport.CSharp(s.Arg)}, new() {{ Exact = true }})",
-        "title" => $".GetByTitle({LanguageSupport.CSharp(s.Arg)}, new() {{ Exact = true }})",
-        "testId" => $".GetByTestId({LanguageSupport.CSharp(s.Arg)})",
-        "xpath" => $".Locator({LanguageSupport.CSharp("xpath=" + CatalogModel.RelativeXPath(s.Arg))})",
-        "hasText" => $".Filter(new() {{ HasText = {LanguageSupport.CSharp(s.Arg)} }})",
-        _ => $".Locator({LanguageSupport.CSharp(s.Arg)})",
+        "role" => Role(s.Value),
+        "label" => $".GetByLabel({LanguageSupport.CSharp(s.Value)}, new() {{ Exact = true }})",
+        "placeholder" => $".GetByPlaceholder({LanguageSupport.CSharp(s.Value)}, new() {{ Exact = true }})",
+        "text" => $".GetByText({LanguageSupport.CSharp(s.Value)}, new() {{ Exact = true }})",
+        "altText" => $".GetByAltText({LanguageSupport.CSharp(s.Value)}, new() {{ Exact = true }})",
+        "title" => $".GetByTitle({LanguageSupport.CSharp(s.Value)}, new() {{ Exact = true }})",
+        "testId" => $".GetByTestId({LanguageSupport.CSharp(s.Value)})",
+        "xpath" => $".Locator({LanguageSupport.CSharp("xpath=" + CatalogModel.RelativeXPath(s.Value))})",
+        "hasText" => $".Filter(new() {{ HasText = {LanguageSupport.CSharp(s.Value)} }})",
+        _ => $".Locator({LanguageSupport.CSharp(s.Value)})",
     }));
 
     /// <summary>

@@ -9,7 +9,7 @@ public sealed record LibraryInfo(string Language, string Framework, string Relat
     /// Null means verification was not run; true or false records its outcome.
     /// </summary>
     public bool? Verified { get; set; }
-    public string VerifyOutput { get; set; }
+    public string? VerifyOutput { get; set; }
 }
 
 /// <summary>

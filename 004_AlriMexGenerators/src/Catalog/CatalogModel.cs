@@ -128,7 +128,7 @@ public static class CatalogModel
     }
 
     /// <summary>A candidate as ordered (strategy, value) anchor steps; chained/filtered carry >1.</summary>
-    public static List<(string Strategy, string Value)> Steps(LocatorCandidate c) => c.Strategy switch
+    public static List<(string Kind, string Value)> Steps(LocatorCandidate c) => c.Strategy switch
     {
         "chained" => c.Value.Split(" >> ").Select(p => (p[..p.IndexOf(':')], p[(p.IndexOf(':') + 1)..])).ToList(),
         "filtered" => c.Value.Split(" || ").Select(p => (p[..p.IndexOf(':')], p[(p.IndexOf(':') + 1)..])).ToList(),
