@@ -367,8 +367,9 @@ public sealed class Replayer
         return expected ?? "";
     }
 
+    // A leading "/" is a path under BaseUrl, even where the OS would read it as an absolute file URI.
     private static string Combine(EnvironmentConfig env, string path) =>
-        Uri.TryCreate(path, UriKind.Absolute, out _) ? path : env.BaseUrl.TrimEnd('/') + "/" + path.TrimStart('/');
+        Uri.TryCreate(path, UriKind.Absolute, out _) && !path.StartsWith('/') ? path : env.BaseUrl.TrimEnd('/') + "/" + path.TrimStart('/');
 
     private static FailureInfo ToInfo(FailureReport r) => new()
     {
