@@ -367,8 +367,9 @@ public sealed class Replayer
         return expected ?? "";
     }
 
+    // On Linux and macOS "/path" parses as an absolute file URI, so a leading '/' always means the base URL.
     private static string Combine(EnvironmentConfig env, string path) =>
-        Uri.TryCreate(path, UriKind.Absolute, out _) ? path : env.BaseUrl.TrimEnd('/') + "/" + path.TrimStart('/');
+        !path.StartsWith('/') && Uri.TryCreate(path, UriKind.Absolute, out _) ? path : env.BaseUrl.TrimEnd('/') + "/" + path.TrimStart('/');
 
     private static FailureInfo ToInfo(FailureReport r) => new()
     {
