@@ -17,7 +17,7 @@ public sealed class ServerFixture : IAsyncLifetime
     public string SiteUrl { get; private set; } = "";
     public HttpClient Client { get; private set; } = null!;
     private WebApplication _site = null!;
-    private WebApplicationFactory<Program> _factory = null!;
+    private WebApplicationFactory<AlriMex.Server.Workspace> _factory = null!;
 
     public async Task InitializeAsync()
     {
@@ -33,7 +33,7 @@ public sealed class ServerFixture : IAsyncLifetime
         // The generated run's dotnet test inherits these, so its build leaves no MSBuild node or compiler server behind.
         Environment.SetEnvironmentVariable("MSBUILDDISABLENODEREUSE", "1");
         Environment.SetEnvironmentVariable("UseSharedCompilation", "false");
-        _factory = new WebApplicationFactory<Program>();
+        _factory = new WebApplicationFactory<AlriMex.Server.Workspace>();
         Client = _factory.CreateClient();
     }
 
