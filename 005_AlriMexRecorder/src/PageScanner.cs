@@ -23,7 +23,10 @@ public static class PageScanner
     public static async Task<ElementCatalog> ScanAsync(ScanOptions options,
         Action<string>? progress = null, CancellationToken cancel = default)
     {
-        var catalog = new ElementCatalog();
+        var catalog = new ElementCatalog
+        {
+            StartUrl = options.Url, Browser = options.Browser == "msedge" ? "msedge" : "chrome", ScannedAt = DateTimeOffset.UtcNow
+        };
         var start = new Uri(options.Url);
         using var pw = await Microsoft.Playwright.Playwright.CreateAsync();
         await using var browser = await pw.Chromium.LaunchAsync(new BrowserTypeLaunchOptions
@@ -36,6 +39,7 @@ public static class PageScanner
         {
             IgnoreHTTPSErrors = options.IgnoreHttpsErrors
         });
+        await ctx.AddInitScriptAsync(RecorderSession.PageScript);
 
         var queue = new Queue<string>();
         queue.Enqueue(options.Url);
@@ -127,7 +131,7 @@ public static class PageScanner
                 var ce = JsonSerializer.Deserialize<CapturedElement>(item.GetProperty("element"), IrJson.Options);
                 if (ce is null) continue;
                 var target = builder.BuildTarget(ce, cp.PageName.Length > 0 ? cp.PageName : "Page");
-                await PlaywrightLocators.VerifyAsync(frame, target);
+                await PlaywrightLocators.VerifyAsync(frame, target, ce.ShadowHosts);
                 wf.Steps.Add(new TestStep { Target = target });
                 cp.Elements.Add(new CatalogElement
                 {

@@ -1,4 +1,5 @@
 using Microsoft.Playwright;
+using AlriMex.Core.Locators;
 using AlriMex.Core.Model;
 
 namespace AlriMex.Recorder;
@@ -32,8 +33,46 @@ public static class PlaywrightLocators
         return locator;
     }
 
+    // Selenium's view of a locator: searched in the frame's document, or in the innermost shadow root when the
+    // element sits in one (Selenium reaches it through GetShadowRoot()).
+    private const string SeleniumCountScript = """
+        ([s, v, hosts]) => {
+          let r = document;
+          for (const h of hosts) { r = r.querySelector(h)?.shadowRoot; if (!r) return 0; }
+          const n = t => (t || '').replace(/\s+/g, ' ').trim(), links = () => [...r.querySelectorAll('a')].map(a => n(a.innerText));
+          switch (s) {
+            case 'id': return r.querySelectorAll('#' + CSS.escape(v)).length;
+            case 'name': return r.querySelectorAll('[name="' + v.replace(/["\\]/g, '\\$&') + '"]').length;
+            case 'className': return r.querySelectorAll('.' + CSS.escape(v)).length;
+            case 'linkText': return links().filter(t => t === v).length;
+            case 'partialLinkText': return links().filter(t => t.includes(v)).length;
+            case 'xpath': return document.evaluate(v, r, null, 7, null).snapshotLength;
+            default: return r.querySelectorAll(v).length;
+          }
+        }
+        """;
+
     /// <summary>Counts live matches of every candidate in the frame, then ranks again.</summary>
-    public static Task VerifyAsync(IFrame frame, ElementTarget target) => Task.CompletedTask;
+    public static async Task VerifyAsync(IFrame frame, ElementTarget target, IReadOnlyList<string>? shadowHosts = null)
+    {
+        foreach (var c in target.Candidates.Where(c => c.Engine != "appium" && c.Strategy != "relative"))
+        {
+            try
+            {
+                c.MatchCount = c.Engine == "selenium"
+                    ? await frame.EvaluateAsync<int>(SeleniumCountScript, new object[] { c.Strategy, c.Value, shadowHosts ?? [] })
+                    : await Build(frame.Locator(":root"), c).CountAsync();
+            }
+            catch (Exception ex) when (ex is PlaywrightException or ArgumentException)
+            {
+                c.MatchCount = 0;
+                c.Reasons.Add("Not a valid locator on the live page.");
+            }
+        }
+        // The choices were made before the live counts existed.
+        target.SelectedSelenium = target.SelectedPlaywright = null;
+        LocatorRanker.Apply(target);
+    }
 
     private static (string, string) Split(string part) => (part[..part.IndexOf(':')], part[(part.IndexOf(':') + 1)..]);
 
