@@ -34,8 +34,8 @@ public sealed class CleanupTests
     [Fact]
     public async Task Cleaning_reports_one_change_per_case_and_the_workflow_still_replays()
     {
-        using var site = new LocalSite(("/", Page));
-        var project = new Project { Id = "p", Environments = [new() { BaseUrl = site.BaseUrl }], Workflows = [Recorded()] };
+        using var site = new LocalSite(new() { ["/"] = Page });
+        var project = new Project { Id = "p", Environments = [new() { BaseUrl = site.Url }], Workflows = [Recorded()] };
         var workflow = project.Workflows[0];
 
         var report = WorkflowCleaner.Clean(workflow);

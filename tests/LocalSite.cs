@@ -4,45 +4,38 @@ using System.Text;
 
 namespace AlriMex.Tests;
 
-/// <summary>Serves in-memory HTML pages on 127.0.0.1; pages can be swapped while it runs.</summary>
-public sealed class LocalSite : IDisposable
+/// <summary>Serves fixed pages on a free 127.0.0.1 port until disposed; *.csv paths are sent as downloads.</summary>
+internal sealed class LocalSite : IDisposable
 {
     private readonly HttpListener _listener = new();
-    public Dictionary<string, string> Pages { get; } = new();
-    public string BaseUrl { get; }
 
-    public LocalSite(params (string Path, string Html)[] pages)
-    {
-        foreach (var (path, html) in pages) Pages[path] = html;
-        BaseUrl = $"http://127.0.0.1:{FreePort()}";
-        _listener.Prefixes.Add(BaseUrl + "/");
-        _listener.Start();
-        _ = Task.Run(Serve);
-    }
-
-    public static int FreePort()
+    public LocalSite(Dictionary<string, string> pages)
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        Url = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}";
         probe.Stop();
-        return port;
+        _listener.Prefixes.Add(Url + "/");
+        _listener.Start();
+        _ = Task.Run(async () =>
+        {
+            while (true)
+            {
+                HttpListenerContext context;
+                try { context = await _listener.GetContextAsync(); }
+                catch (Exception ex) when (ex is HttpListenerException or ObjectDisposedException) { return; }
+                var path = context.Request.Url!.AbsolutePath;
+                var found = pages.TryGetValue(path, out var body);
+                context.Response.StatusCode = found ? 200 : 404;
+                context.Response.ContentType = path.EndsWith(".csv") ? "text/csv" : "text/html; charset=utf-8";
+                if (path.EndsWith(".csv")) context.Response.AddHeader("Content-Disposition", "attachment; filename=report.csv");
+                await context.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(body ?? "Not found"));
+                context.Response.Close();
+            }
+        });
     }
 
-    private async Task Serve()
-    {
-        while (_listener.IsListening)
-        {
-            HttpListenerContext context;
-            try { context = await _listener.GetContextAsync(); } catch (Exception) { return; }
-            var found = Pages.TryGetValue(context.Request.Url!.AbsolutePath, out var html);
-            var body = Encoding.UTF8.GetBytes(found ? html! : "not found");
-            context.Response.StatusCode = found ? 200 : 404;
-            context.Response.ContentType = "text/html; charset=utf-8";
-            await context.Response.OutputStream.WriteAsync(body);
-            context.Response.Close();
-        }
-    }
+    public string Url { get; }
 
     public void Dispose() => _listener.Close();
 }

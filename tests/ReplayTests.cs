@@ -70,8 +70,8 @@ public sealed class ReplayTests
     [Fact]
     public async Task A_recorded_workflow_passes_every_step()
     {
-        using var site = new LocalSite(("/order", OrderPage));
-        var run = await Replay(OrderProject(site.BaseUrl), "TC002");
+        using var site = new LocalSite(new() { ["/order"] = OrderPage });
+        var run = await Replay(OrderProject(site.Url), "TC002");
         Assert.Equal("passed", run.Status);
         Assert.All(run.Steps, s => Assert.Equal(StepStatus.Passed, s.Status));
         Assert.Equal(7, run.Steps.Count);
@@ -80,8 +80,8 @@ public sealed class ReplayTests
     [Fact]
     public async Task A_broken_primary_locator_heals_through_a_stable_fallback()
     {
-        using var site = new LocalSite(("/order", OrderPage.Replace("id=\"name\"", "id=\"full-name\"")));
-        var run = await Replay(OrderProject(site.BaseUrl));
+        using var site = new LocalSite(new() { ["/order"] = OrderPage.Replace("id=\"name\"", "id=\"full-name\"") });
+        var run = await Replay(OrderProject(site.Url));
         Assert.Equal("passed", run.Status);
         var fill = run.Steps[1];
         Assert.Equal(StepStatus.Healed, fill.Status);
@@ -91,8 +91,8 @@ public sealed class ReplayTests
     [Fact]
     public async Task A_failed_assertion_fails_the_run_with_a_screenshot_and_a_diagnosis()
     {
-        using var site = new LocalSite(("/order", OrderPage.Replace("'Sent '", "'Rejected '")));
-        var project = OrderProject(site.BaseUrl);
+        using var site = new LocalSite(new() { ["/order"] = OrderPage.Replace("'Sent '", "'Rejected '") });
+        var project = OrderProject(site.Url);
         project.Workflows[0].Steps.Add(new() { Action = StepAction.Click, Target = Target("order.send", "button", ("playwright", "role", "button|Send")), Description = "Send again" });
         project.Workflows[0].Renumber();
 

@@ -20,10 +20,15 @@ public static partial class LocatorRanker {
     foreach (var c in target.Candidates) Score(c);
     // A stable sort keeps the capture order among equal scores.
     target.Candidates = target.Candidates.OrderByDescending(c => c.Stable).ThenByDescending(c => c.Score).ToList();
-    // Choices already made are kept; a candidate known to match nothing is never chosen.
-    target.SelectedSelenium ??= target.ForEngine("selenium").FirstOrDefault(c => c.MatchCount != 0);
-    target.SelectedPlaywright ??= target.ForEngine("playwright").FirstOrDefault(c => c.MatchCount != 0);
+    // Choices already made are kept.
+    target.SelectedSelenium ??= Choose(target.ForEngine("selenium"));
+    target.SelectedPlaywright ??= Choose(target.ForEngine("playwright"));
   }
+
+  // A unique or not yet counted candidate first, as a locator matching several elements is ambiguous;
+  // one known to match nothing is never chosen.
+  private static LocatorCandidate? Choose(IEnumerable<LocatorCandidate> ranked) =>
+    ranked.FirstOrDefault(c => c.MatchCount is null or 1) ?? ranked.FirstOrDefault(c => c.MatchCount != 0);
 
   public static bool IsFragile(LocatorCandidate c) => !c.Stable || c.Score < 50;
 
