@@ -35,8 +35,8 @@ public sealed class AppiumCSharpGenerator : CSharpGeneratorBase
         ("NUnit", "4.6.1"),
         ("NUnit3TestAdapter", "5.2.0"),
         ("NUnit.Analyzers", "4.15.0"),
-        ("JunitXml.TestLogger", "7.1.0"),
-        ("Appium.WebDriver", "9.0.0"),
+        ("JunitXml.TestLogger", "8.1.0"),
+        ("Appium.WebDriver", "5.0.0"),
     ];
 
     protected override IEnumerable<GeneratedFile> ExtraFiles(GenerationRequest request)

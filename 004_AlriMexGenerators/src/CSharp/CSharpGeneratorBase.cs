@@ -79,6 +79,9 @@ public abstract class CSharpGeneratorBase : IProjectGenerator
         generated.Add(new("Support/Prerequisites.cs", TemplateStore.Shared("Prerequisites.cs", rootNamespace + ".Support", banner)));
         generated.Add(new("Support/CsvCodec.cs", TemplateStore.Shared("CsvCodec.cs", rootNamespace + ".Support", banner)));
         generated.Add(new("Support/SecretStore.cs", TemplateStore.Shared("SecretStore.cs", rootNamespace + ".Support", banner)));
+        generated.Add(new("Support/FailureReport.cs", TemplateStore.Shared("FailureReport.cs", rootNamespace + ".Support", banner)));
+        generated.Add(new("Support/FailureContext.cs", TemplateStore.Shared("FailureContext.cs", rootNamespace + ".Support", banner)));
+        generated.Add(new("Support/Summary.cs", TemplateStore.Shared("Summary.cs", rootNamespace + ".Support", banner)));
 
         var workflow = request.Workflow;
         var pages = PlanPages(workflow);

@@ -26,7 +26,7 @@ public sealed class PlaywrightCSharpGenerator : CSharpGeneratorBase
         ("NUnit", "4.6.1"),
         ("NUnit3TestAdapter", "5.2.0"),
         ("NUnit.Analyzers", "4.15.0"),
-        ("JunitXml.TestLogger", "7.1.0"),
+        ("JunitXml.TestLogger", "8.1.0"),
         ("Microsoft.Playwright", "1.64.1"),
     };
 }

@@ -29,7 +29,7 @@ public sealed class SeleniumCSharpGenerator : CSharpGeneratorBase
         ("NUnit", "4.6.1"),
         ("NUnit3TestAdapter", "5.2.0"),
         ("NUnit.Analyzers", "4.15.0"),
-        ("JunitXml.TestLogger", "7.1.0"),
+        ("JunitXml.TestLogger", "8.1.0"),
         ("Selenium.WebDriver", "4.51.0"),
         ("Selenium.Support", "4.51.0"),
     };
