@@ -1,7 +1,4 @@
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
 using AlriMex.Core.Model;
 using AlriMex.Generators;
 
@@ -20,34 +17,11 @@ public sealed class OrderSite : IDisposable
         <p id="result"></p></body></html>
         """;
 
-    private readonly HttpListener _listener = new();
+    private readonly LocalSite _site = new(new() { ["/"] = Page.Replace("THANKS", "Thanks"), ["/changed"] = Page.Replace("THANKS", "Thank you") });
 
-    public OrderSite()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        Url = $"http://127.0.0.1:{port}/";
-        _listener.Prefixes.Add(Url);
-        _listener.Start();
-        _ = Task.Run(async () =>
-        {
-            while (_listener.IsListening)
-            {
-                HttpListenerContext context;
-                try { context = await _listener.GetContextAsync(); } catch (Exception) { return; }
-                var body = Encoding.UTF8.GetBytes(Page.Replace("THANKS", context.Request.Url!.AbsolutePath == "/changed" ? "Thank you" : "Thanks"));
-                context.Response.ContentType = "text/html; charset=utf-8";
-                await context.Response.OutputStream.WriteAsync(body);
-                context.Response.Close();
-            }
-        });
-    }
+    public string Url => _site.Url + "/";
 
-    public string Url { get; }
-
-    public void Dispose() => _listener.Close();
+    public void Dispose() => _site.Dispose();
 }
 
 public sealed class GeneratedProjectTests(OrderSite site) : IClassFixture<OrderSite>
