@@ -126,6 +126,20 @@ public sealed class ServerTests(ServerFixture server) : IClassFixture<ServerFixt
     }
 
     [Fact]
+    public async Task Recording_starts_on_the_start_page_shows_its_steps_and_saves_the_workflow_on_stop()
+    {
+        await PutShopAsync("rec");
+        var rid = (await PostAsync("/api/projects/rec/record?headless=true", new { })).GetProperty("id").GetString();
+        var live = await UntilAsync($"/api/recordings/{rid}", r => r.GetProperty("steps").GetArrayLength() > 0, 30);
+        Assert.Equal("Navigate", live.GetProperty("steps")[0].GetProperty("action").GetString());
+
+        var saved = await PostAsync($"/api/recordings/{rid}/stop", new { });
+        var project = await _client.GetFromJsonAsync<Project>("/api/projects/rec", IrJson.Options);
+        Assert.Equal([StepAction.Navigate], project!.Workflows.Single(w => w.Id == saved.GetProperty("id").GetString()).Steps.Select(s => s.Action));
+        Assert.Equal(HttpStatusCode.NotFound, (await _client.GetAsync($"/api/recordings/{rid}")).StatusCode);
+    }
+
+    [Fact]
     public async Task Replay_passes_in_the_background_and_keeps_its_result_under_the_project()
     {
         await PutShopAsync("replay");
