@@ -33,6 +33,8 @@ public sealed class ServerFixture : IAsyncLifetime
         // The generated run's dotnet test inherits these, so its build leaves no MSBuild node or compiler server behind.
         Environment.SetEnvironmentVariable("MSBUILDDISABLENODEREUSE", "1");
         Environment.SetEnvironmentVariable("UseSharedCompilation", "false");
+        // Tests run as root, where Chromium needs the container arguments.
+        Environment.SetEnvironmentVariable("RP_IN_CONTAINER", "1");
         _factory = new WebApplicationFactory<AlriMex.Server.Workspace>();
         Client = _factory.CreateClient();
     }
@@ -168,7 +170,7 @@ public sealed class ServerTests(ServerFixture server) : IClassFixture<ServerFixt
     }
 
     [Fact]
-    public async Task Generated_run_refuses_an_unknown_framework_and_ends_with_an_exit_code_and_its_log()
+    public async Task Generated_run_refuses_an_unknown_framework_and_runs_the_generated_tests_to_their_exit_code()
     {
         await PutShopAsync("grun");
         var refused = await PostAsync("/api/projects/grun/generated-runs", new { framework = "cypress", browsers = "chrome" }, HttpStatusCode.BadRequest);
@@ -179,8 +181,9 @@ public sealed class ServerTests(ServerFixture server) : IClassFixture<ServerFixt
         var id = (await PostAsync("/api/projects/grun/generated-runs", new { framework = "selenium", browsers = "chrome" })).GetProperty("id").GetString();
         var run = await UntilAsync($"/api/generated-runs/{id}", r => r.TryGetProperty("exitCode", out _), 600);
 
-        Assert.Equal(run.GetProperty("exitCode").GetInt32() == 0 ? "passed" : "failed", run.GetProperty("state").GetString());
-        Assert.Contains("Shop.SeleniumTests", run.GetProperty("log").GetString());
+        Assert.True(run.GetProperty("state").GetString() == "passed", run.GetProperty("log").GetString());
+        Assert.Equal(0, run.GetProperty("exitCode").GetInt32());
+        Assert.Contains("Passed!", run.GetProperty("log").GetString());
     }
 
     [Fact]
