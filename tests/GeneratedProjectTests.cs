@@ -74,7 +74,7 @@ public sealed class GeneratedProjectTests(OrderSite site) : IClassFixture<OrderS
         }
     }
 
-    private static (int Exit, string Output) Dotnet(string directory, params (string Name, string Value)[] environment)
+    internal static (int Exit, string Output) Dotnet(string directory, params (string Name, string Value)[] environment)
     {
         var info = new ProcessStartInfo("dotnet") { WorkingDirectory = directory, RedirectStandardOutput = true, RedirectStandardError = true };
         // No build server or MSBuild node outlives the run.

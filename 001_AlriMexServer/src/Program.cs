@@ -14,6 +14,7 @@ public sealed class Workspace
 {
     private readonly System.Collections.Concurrent.ConcurrentDictionary<string, SemaphoreSlim> _locks = new();
     public System.Collections.Concurrent.ConcurrentDictionary<string, RecorderSession> Recorders { get; } = new();
+    public System.Collections.Concurrent.ConcurrentDictionary<string, AlriMex.Recorder.Mobile.MobileRecorderSession> MobileRecorders { get; } = new();
     public System.Collections.Concurrent.ConcurrentDictionary<string, Execution> Runs { get; } = new();
     public System.Collections.Concurrent.ConcurrentDictionary<string, GeneratedRun> GeneratedRuns { get; } = new();
     public System.Collections.Concurrent.ConcurrentDictionary<string, ScanJob> Scans { get; } = new();

@@ -120,27 +120,35 @@ public static partial class StandIn
             });
         });
 
-        app.MapPost("/session/{sid}/element", async (string sid, HttpRequest req) =>
+        // FindElement answers the first match or a 404; FindElements answers every match, maybe none.
+        async Task<IResult> Locate(string sid, HttpRequest req, bool all)
         {
             var body = await Body(req);
             var how = body["using"]?.ToString() ?? "";
             var what = body["value"]?.ToString() ?? "";
             return With(sid, s =>
             {
-                XElement? found;
-                try { found = Find(s.Screen, how, what).FirstOrDefault(); }
+                List<XElement> found;
+                try { found = Find(s.Screen, how, what).ToList(); }
                 catch (Exception ex) when (ex is FormatException or XPathException or InvalidOperationException)
                 {
                     return Error(400, "invalid selector", ex.Message);
                 }
-                if (found is null)
+                if (found.Count == 0 && !all)
                     return Error(404, "no such element", "An element could not be located on the page using the given search parameters.");
-                // The same node keeps the same id, as the UiAutomator2 element cache does.
-                var eid = s.Elements.FirstOrDefault(kv => kv.Value == found).Key;
-                if (eid is null) s.Elements[eid = Guid.NewGuid().ToString()] = found;
-                return Ok(new JsonObject { [ElementKey] = eid });
+                var refs = found.Take(all ? found.Count : 1).Select(e =>
+                {
+                    // The same node keeps the same id, as the UiAutomator2 element cache does.
+                    var eid = s.Elements.FirstOrDefault(kv => kv.Value == e).Key;
+                    if (eid is null) s.Elements[eid = Guid.NewGuid().ToString()] = e;
+                    return (JsonNode)new JsonObject { [ElementKey] = eid };
+                }).ToArray();
+                return Ok(all ? new JsonArray(refs) : refs[0]);
             });
-        });
+        }
+
+        app.MapPost("/session/{sid}/element", (string sid, HttpRequest req) => Locate(sid, req, all: false));
+        app.MapPost("/session/{sid}/elements", (string sid, HttpRequest req) => Locate(sid, req, all: true));
 
         app.MapPost("/session/{sid}/element/{eid}/click", (string sid, string eid) => WithElement(sid, eid, (s, e) =>
         {
