@@ -139,6 +139,10 @@ public sealed class ServerTests(ServerFixture server) : IClassFixture<ServerFixt
         var project = await _client.GetFromJsonAsync<Project>("/api/projects/rec", IrJson.Options);
         Assert.Equal([StepAction.Navigate], project!.Workflows.Single(w => w.Id == saved.GetProperty("id").GetString()).Steps.Select(s => s.Action));
         Assert.Equal(HttpStatusCode.NotFound, (await _client.GetAsync($"/api/recordings/{rid}")).StatusCode);
+
+        // A workflow with no page actions yet still generates projects that build.
+        var built = await PostAsync($"/api/projects/rec/generate?workflow={saved.GetProperty("id").GetString()}", new { build = true });
+        Assert.All(built.GetProperty("projects").EnumerateArray(), p => Assert.True(p.GetProperty("buildSucceeded").GetBoolean(), p.GetProperty("buildOutput").GetString()));
     }
 
     [Fact]
