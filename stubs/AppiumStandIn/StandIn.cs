@@ -84,9 +84,7 @@ public static partial class StandIn
             return Ok(new JsonObject { ["sessionId"] = sid, ["capabilities"] = caps });
         });
 
-        app.MapDelete("/session/{sid}", (string sid) => sessions.TryRemove(sid, out _)
-            ? Ok(null)
-            : Error(404, "invalid session id", $"A session with id '{sid}' is either terminated or not started"));
+        app.MapDelete("/session/{sid}", (string sid) => With(sid, _ => { sessions.TryRemove(sid, out _); return Ok(null); }));
 
         // Finds answer at once, so the implicit wait has nothing to change.
         app.MapPost("/session/{sid}/timeouts", (string sid) => With(sid, _ => Ok(null)));
