@@ -30,6 +30,9 @@ public sealed class ServerFixture : IAsyncLifetime
         await _site.StartAsync();
         SiteUrl = _site.Urls.First();
         Environment.SetEnvironmentVariable("RP_WORKSPACE", Workspace);
+        // Plugin folders also hold native libraries, which the start passes over.
+        Directory.CreateDirectory(Path.Combine(Workspace, "plugins"));
+        File.WriteAllBytes(Path.Combine(Workspace, "plugins", "native.dll"), [0x7f, (byte)'E', (byte)'L', (byte)'F']);
         // The generated run's dotnet test inherits these, so its build leaves no MSBuild node or compiler server behind.
         Environment.SetEnvironmentVariable("MSBUILDDISABLENODEREUSE", "1");
         Environment.SetEnvironmentVariable("UseSharedCompilation", "false");

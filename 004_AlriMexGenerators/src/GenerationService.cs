@@ -293,9 +293,8 @@ public sealed class GenerationService
     private static string ValidationReport(Project project, Workflow workflow, List<GeneratedProjectInfo> projects, List<string> warnings, List<string> notImplemented, DateTimeOffset at)
     {
         var sb = new StringBuilder();
-        // The time is printed as stored and labelled UTC; an offset other than zero would be
-        // mislabelled.
-        sb.Append($"# Validation report\n\nProject **{project.Name}** · workflow **{workflow.Name}** · {workflow.Steps.Count} steps · generated {at:yyyy-MM-dd HH:mm} UTC\n\n");
+        // The time is converted to UTC, whatever offset it was given with, to match its label.
+        sb.Append($"# Validation report\n\nProject **{project.Name}** · workflow **{workflow.Name}** · {workflow.Steps.Count} steps · generated {at.UtcDateTime:yyyy-MM-dd HH:mm} UTC\n\n");
         sb.Append("## Generated projects\n\n| Language | Framework | Generator | Files | Compiled |\n|---|---|---|---|---|\n");
         // A null result means no build ran, either because building was off or the generator has
         // no build command.

@@ -40,9 +40,13 @@ public sealed class GeneratorRegistry
         var loaded = 0;
         foreach (var dll in Directory.EnumerateFiles(directory, "*.dll"))
         {
-            // GetTypes throws if any type in the DLL cannot load, which aborts the whole plugin
-            // scan.
-            var types = Assembly.LoadFrom(dll).GetTypes()
+            // A native or other non-.NET DLL is passed over; from an assembly with types that
+            // cannot load, the ones that did load still count.
+            Type[] all;
+            try { all = Assembly.LoadFrom(dll).GetTypes(); }
+            catch (ReflectionTypeLoadException e) { all = e.Types.OfType<Type>().ToArray(); }
+            catch (BadImageFormatException) { continue; }
+            var types = all
                 .Where(t => typeof(IProjectGenerator).IsAssignableFrom(t) && t is { IsAbstract: false, IsInterface: false })
                 .ToArray();
             foreach (var type in types)

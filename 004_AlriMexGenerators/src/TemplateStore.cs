@@ -26,8 +26,9 @@ public static partial class TemplateStore
     /// </summary>
     public static IEnumerable<string> List(string prefix) =>
         Assembly.GetManifestResourceNames()
+            .Select(n => n.Replace('\\', '/'))
             .Where(n => n.StartsWith("tpl/"))
-            .Select(n => n[4..].Replace('\\', '/'))
+            .Select(n => n[4..])
             .Where(n => n.StartsWith(prefix, StringComparison.Ordinal))
             .Order(StringComparer.Ordinal);
 

@@ -421,7 +421,7 @@ public abstract class CSharpGeneratorBase : IProjectGenerator
             AssertionKind.TextContains => $"Session.{A("AssertTextContains")}({NeedKey()}, {expected})",
             AssertionKind.ValueEquals => $"Session.{A("AssertValueEquals")}({NeedKey()}, {expected})",
             AssertionKind.AttributeEquals => $"Session.{A("AssertAttributeEquals")}({NeedKey()}, {Sanitizer.CSharpLiteral(assertion.Attribute ?? "")}, {expected})",
-            AssertionKind.CountEquals => $"Session.{A("AssertCount")}({NeedKey()}, {int.Parse(assertion.Expected ?? "1", CultureInfo.InvariantCulture)})",
+            AssertionKind.CountEquals => $"Session.{A("AssertCount")}({NeedKey()}, {(expected.StartsWith("Data[") ? $"int.Parse({expected})" : int.Parse(assertion.Expected ?? "1", CultureInfo.InvariantCulture))})",
             AssertionKind.UrlEquals => $"Session.{A("AssertUrlEquals")}({expected})",
             AssertionKind.UrlContains => $"Session.{A("AssertUrlContains")}({expected})",
             AssertionKind.TitleEquals => $"Session.{A("AssertTitleEquals")}({expected})",

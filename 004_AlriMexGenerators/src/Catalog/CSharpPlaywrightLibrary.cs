@@ -8,7 +8,7 @@ public sealed class CSharpPlaywrightLibrary : LibraryWriter
 {
     public override string Language => "csharp";
     public override string Framework => "playwright";
-    public override (string, string[])? VerifyCommand => ("dotnet", new[] { "build", "--nologo", "-v", "q" });
+    public override (string Program, string[] Args)? VerifyCommand => ("dotnet", new[] { "build", "--nologo", "-v", "q" });
 
     /// <summary>
     /// Frames are entered outermost first, one FrameLocator each; ":root" gives every chain a

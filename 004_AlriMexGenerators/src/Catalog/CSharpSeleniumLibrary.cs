@@ -8,7 +8,7 @@ public sealed class CSharpSeleniumLibrary : LibraryWriter
 {
     public override string Language => "csharp";
     public override string Framework => "selenium";
-    public override (string, string[])? VerifyCommand => ("dotnet", new[] { "build", "--nologo", "-v", "q" });
+    public override (string Program, string[] Args)? VerifyCommand => ("dotnet", new[] { "build", "--nologo", "-v", "q" });
 
     /// <summary>
     /// Any strategy not matched here, "css" included, falls through to By.CssSelector, so a new

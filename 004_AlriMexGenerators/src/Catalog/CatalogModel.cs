@@ -43,11 +43,12 @@ public static class CatalogModel
                 var pw = t.ForEngine("playwright").Where(Usable).Take(CandidateCap).ToList();
 
                 string? warning = null;
-                // With no stable, unique candidate, the engine's first candidate is kept anyway
-                // and a warning records how many elements it matches.
+                // With no stable, unique candidate, the engine's first candidate (for Selenium in a
+                // shadow root, its first CSS one) is kept anyway and a warning records how many
+                // elements it matches.
                 if (sel.Count == 0)
                 {
-                    var best = t.ForEngine("selenium").FirstOrDefault();
+                    var best = t.ForEngine("selenium").FirstOrDefault(c => !inShadow || c.Strategy == "css");
                     if (best is not null)
                     {
                         sel.Add(best);

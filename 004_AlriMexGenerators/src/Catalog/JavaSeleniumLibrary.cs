@@ -12,7 +12,7 @@ public sealed class JavaSeleniumLibrary : LibraryWriter
     /// On Windows Maven is started through mvn.cmd, since a process is launched directly without a
     /// shell.
     /// </summary>
-    public override (string, string[])? VerifyCommand => (OperatingSystem.IsWindows() ? "mvn.cmd" : "mvn", new[] { "-q", "-B", "compile" });
+    public override (string Program, string[] Args)? VerifyCommand => (OperatingSystem.IsWindows() ? "mvn.cmd" : "mvn", new[] { "-q", "-B", "compile" });
 
     public static string By(LocatorCandidate c) => c.Strategy switch
     {
@@ -74,7 +74,7 @@ public sealed class JavaSeleniumLibrary : LibraryWriter
 
     /// <summary>
     /// groupId is the package without its last segment, so "com.acme.shop" gives "com.acme"; a
-    /// package with no dot makes LastIndexOf return -1 and the slice throws.
+    /// package with no dot is its own groupId.
     /// </summary>
     internal static string Pom(LibraryContext ctx, string suffix, string group, string artifact, string version) =>
         $"""
@@ -82,7 +82,7 @@ public sealed class JavaSeleniumLibrary : LibraryWriter
         <project xmlns="http://maven.apache.org/POM/4.0.0" xmlns:xsi="http://www.w3.org/2001/XMLSchema-instance"
                  xsi:schemaLocation="http://maven.apache.org/POM/4.0.0 https://maven.apache.org/xsd/maven-4.0.0.xsd">
           <modelVersion>4.0.0</modelVersion>
-          <groupId>{ctx.Package[..ctx.Package.LastIndexOf('.')]}</groupId>
+          <groupId>{(ctx.Package.Contains('.') ? ctx.Package[..ctx.Package.LastIndexOf('.')] : ctx.Package)}</groupId>
           <artifactId>{LanguageSupport.PackageSegment(ctx.ProjectName)}-locators-{suffix}</artifactId>
           <version>1.0.0</version>
           <properties>
