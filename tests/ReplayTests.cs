@@ -61,11 +61,11 @@ public sealed class ReplayTests
         };
     }
 
-    private static Task<Execution> Replay(Project project, string testCase = "TC001") =>
+    private static Task<Execution> Replay(Project project, string testCase = "TC001", CancellationToken cancel = default) =>
         new Replayer(project, project.Workflows[0]).RunAsync(new ReplayOptions
         {
             Browser = "chrome", TestCaseId = testCase, ArtifactsDirectory = Directory.CreateTempSubdirectory().FullName,
-        });
+        }, cancel: cancel);
 
     [Fact]
     public async Task A_recorded_workflow_passes_every_step()
@@ -105,6 +105,22 @@ public sealed class ReplayTests
         Assert.Equal("An assertion did not hold", failed.Error);
         Assert.Equal("AssertionFailed", failed.Failure!.Category);
         Assert.Equal(StepStatus.Skipped, run.Steps[7].Status);
+    }
+
+    [Fact]
+    public async Task A_run_cancelled_or_failing_after_its_main_tab_closed_does_not_pass()
+    {
+        using var site = new LocalSite(new() { ["/order"] = OrderPage });
+        var cancelled = await Replay(OrderProject(site.Url), cancel: new CancellationToken(canceled: true));
+        Assert.Equal("failed", cancelled.Status);
+        Assert.All(cancelled.Steps, s => Assert.Equal(StepStatus.Skipped, s.Status));
+
+        var project = OrderProject(site.Url);
+        project.Workflows[0].Steps.Insert(1, new() { Action = StepAction.ClosePage, Description = "Close the tab" });
+        project.Workflows[0].Renumber();
+        var run = await Replay(project);
+        Assert.Equal("failed", run.Status);
+        Assert.Contains("Page alias 'main' is not open.", run.Steps[2].Failure!.TechnicalDetails);
     }
 
     [Fact]

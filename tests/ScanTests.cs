@@ -15,7 +15,7 @@ public sealed class ScanTests
         {
             ["/"] = """
                 <!doctype html><title>Shop — Home</title><h1>Welcome</h1>
-                <a href="/contact">Contact us</a>
+                <a href="/">Home</a> <a href="http://127.0.0.1:9/">Old shop</a> <a href="/contact">Contact us</a>
                 <button>Add</button><button>Add</button>
                 <iframe id=promo src="/promo"></iframe>
                 <shop-cart></shop-cart>
@@ -29,7 +29,8 @@ public sealed class ScanTests
             ["/contact"] = "<!doctype html><title>Shop — Contact</title><label for=email>Email</label><input id=email type=email><button type=submit>Send</button>",
         });
 
-        var catalog = await PageScanner.ScanAsync(new ScanOptions(site.Url + "/", MaxPages: 2));
+        // The link back home takes no page, and the old shop that does not load is left out.
+        var catalog = await PageScanner.ScanAsync(new ScanOptions(site.Url + "/", MaxPages: 3));
 
         Assert.Equal(site.Url + "/", catalog.StartUrl);
         Assert.Equal("chrome", catalog.Browser);
@@ -57,6 +58,8 @@ public sealed class ScanTests
         foreach (var lib in result.Libraries.Where(l => l.Language != "java"))
             Assert.True(lib.Verified == true, $"{lib.Language}/{lib.Framework}: {lib.VerifyOutput}");
         Assert.True(File.Exists(Path.Combine(output, "shared-data", "element-catalog.csv")));
+        var pom = new JavaSeleniumLibrary().Write([], new LibraryContext("Shop", "Shop", "shop", "test", DateTimeOffset.UtcNow, site.Url)).Single(f => f.RelativePath == "pom.xml");
+        Assert.Contains("<groupId>shop</groupId>", pom.Content);
     }
 
     [Fact]

@@ -81,13 +81,16 @@ public static class PageScanner
                     // Uri.Host excludes the port, so other ports on the same host are followed.
                     if (u.Host != start.Host) continue;        // leave-page (NAV-03)
                     if (IsDownload(u)) continue;               // NAV-06: don't follow
+                    // A link already scanned or queued takes no slot.
+                    if (seen.Contains(href) || queue.Contains(href)) continue;
                     // Queued entries count against the cap. With MaxPages 5, one seen and two
-                    // queued, at most two more links are queued. Duplicates in the queue use up
-                    // slots too.
+                    // queued, at most two more links are queued.
                     if (seen.Count + queue.Count >= options.MaxPages) break;
                     queue.Enqueue(href);
                 }
             }
+            // A discovered page that fails to load is left out; only the start page fails the scan.
+            catch (PlaywrightException e) when (target != options.Url) { progress?.Invoke($"Skipped {target}: {e.Message}"); }
             finally
             {
                 // Close errors are ignored so they don't replace an exception from the try block.

@@ -78,14 +78,15 @@ public sealed class Replayer
             return execution;
         }
 
-        var context = await browser.NewContextAsync(new BrowserNewContextOptions
-        {
-            IgnoreHTTPSErrors = env.IgnoreCertificateErrors,
-            AcceptDownloads = true,
-            ViewportSize = new ViewportSize { Width = 1600, Height = 1000 },
-        });
+        IBrowserContext? context = null;
         try
         {
+            context = await browser.NewContextAsync(new BrowserNewContextOptions
+            {
+                IgnoreHTTPSErrors = env.IgnoreCertificateErrors,
+                AcceptDownloads = true,
+                ViewportSize = new ViewportSize { Width = 1600, Height = 1000 },
+            });
             context.SetDefaultTimeout(timeouts.ActionMs);
             context.SetDefaultNavigationTimeout(timeouts.NavigationMs);
             // This sets a process-wide default for expect timeouts, so it affects every assertion
@@ -214,8 +215,8 @@ public sealed class Replayer
                     try
                     {
                         // The current tab may already be closed, so the screenshot falls back to
-                        // the main page.
-                        var p = pages.GetValueOrDefault(current) ?? pages["main"];
+                        // the main page, and is skipped when that is closed too.
+                        var p = pages.GetValueOrDefault(current) ?? pages.GetValueOrDefault("main") ?? throw new PlaywrightException("No page is open.");
                         // Password inputs and elements marked data-rp-sensitive are masked so
                         // secrets filled in earlier do not appear in the image.
                         await p.ScreenshotAsync(new PageScreenshotOptions { Path = shot, Mask = new[] { p.Locator("input[type=password], [data-rp-sensitive]") } });
@@ -236,17 +237,18 @@ public sealed class Replayer
                 progress?.Invoke(result);
             }
 
-            execution.Status = failed ? "failed" : "passed";
+            // A run that skipped steps, after a failure or a cancellation, has not passed.
+            execution.Status = failed || execution.Steps.Any(s => s.Status == StepStatus.Skipped) ? "failed" : "passed";
             execution.FinishedAt = DateTimeOffset.UtcNow;
-            // Closing the browser happens before the finally block disposes the context; the
-            // context is disposed on every path, including exceptions.
-            await browser.CloseAsync();
-            playwright.Dispose();
             return execution;
         }
         finally
         {
-            await context.DisposeAsync();
+            // The context, the browser and Playwright are released on every path, including
+            // exceptions.
+            if (context is not null) await context.DisposeAsync();
+            await browser.CloseAsync();
+            playwright.Dispose();
         }
     }
 

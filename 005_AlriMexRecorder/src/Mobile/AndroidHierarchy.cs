@@ -87,7 +87,7 @@ public sealed partial class AndroidHierarchy
 
         var type = node.ShortClass switch
         {
-            "EditText" or "AutoCompleteTextView" => node.Flag("password") ? "password" : "textbox",
+            "EditText" or "AutoCompleteTextView" or "MultiAutoCompleteTextView" => node.Flag("password") ? "password" : "textbox",
             "Button" or "ImageButton" => "button",
             "CheckBox" => "checkbox",
             "Switch" or "SwitchCompat" or "ToggleButton" => "switch",
