@@ -185,11 +185,12 @@ public static class FailureExplainer
             R(@"cannot find (Chrome|Firefox|Edge|MicrosoftEdge) binary|no (?:chrome|msedge|firefox) binary|Unable to (?:find|locate) (?:a )?(?:browser|(chrome|firefox|edge)) (?:binary|installation)"),
             (m, r, c) =>
             {
-                // Group 1 is empty when the "no ... binary" alternative matched, or when the
-                // "Unable to" form matched without a browser name, so the browser from the context
-                // is preferred when it is set.
-                r.Title = $"{c.Browser ?? m.Groups[1].Value} is not installed";
-                r.UserMessage = $"Selenium could not find the {c.Browser ?? m.Groups[1].Value} executable on this machine.";
+                // Group 1 holds the name of the "cannot find" form and group 2 that of the "Unable
+                // to" form; both are empty when the "no ... binary" alternative matched, or the
+                // "Unable to" form without a browser name, so the browser from the context is
+                // preferred when it is set.
+                r.Title = $"{c.Browser ?? m.Groups[1].Value + m.Groups[2].Value} is not installed";
+                r.UserMessage = $"Selenium could not find the {c.Browser ?? m.Groups[1].Value + m.Groups[2].Value} executable on this machine.";
                 r.SuggestedFix = "Install the browser, or remove it from RP_BROWSERS / environments.json 'browsers', or run on Selenium Grid (RP_GRID_URL).";
             }),
 

@@ -92,10 +92,10 @@ public static partial class PrerequisiteDoctor
 
         var otherLanguages = new List<PrerequisiteResult>
         {
-            CheckTool("Java JDK 17+ (Java generators, phase 10)", "java", "-version", "Install a JDK 17+ (e.g. Microsoft Build of OpenJDK)."),
+            CheckTool("Java JDK 17+ (Java generators, phase 10)", "java", "-version", "Install a JDK 17+ (e.g. Microsoft Build of OpenJDK).", minimum: new(17, 0)),
             CheckTool("Maven (Java generators)", OperatingSystem.IsWindows() ? "mvn.cmd" : "mvn", "-v", "Install Apache Maven 3.9+."),
-            CheckTool("Python 3.10+ (Python generators, phase 11)", OperatingSystem.IsWindows() ? "python" : "python3", "--version", "Install Python 3.10+."),
-            CheckTool("Node.js 20+ (JavaScript/TypeScript generators, phase 12)", "node", "--version", "Install Node.js LTS."),
+            CheckTool("Python 3.10+ (Python generators, phase 11)", OperatingSystem.IsWindows() ? "python" : "python3", "--version", "Install Python 3.10+.", minimum: new(3, 10)),
+            CheckTool("Node.js 20+ (JavaScript/TypeScript generators, phase 12)", "node", "--version", "Install Node.js LTS.", minimum: new(20, 0)),
         };
 
         // Section order here is the order ToText prints them, and the titles are the keys ReadyFor
@@ -157,7 +157,7 @@ public static partial class PrerequisiteDoctor
         }
     }
 
-    private static PrerequisiteResult CheckTool(string name, string exe, string args, string fix, bool required = false)
+    private static PrerequisiteResult CheckTool(string name, string exe, string args, string fix, bool required = false, Version? minimum = null)
     {
         var output = RunCapture(exe, args);
         if (output is null)
@@ -169,6 +169,9 @@ public static partial class PrerequisiteDoctor
         // Takes the first dotted number in the output, e.g. "openjdk version \"17.0.9\"" gives
         // "17.0.9"; no match still reports Ok as "present", since the tool ran.
         var found = Regex.Match(output, @"\d+\.\d+(\.\d+)?").Value;
+        // A version below the minimum that the label names is reported like a missing tool.
+        if (minimum is not null && Version.TryParse(found, out var version) && version < minimum)
+            return new PrerequisiteResult(name, required ? CheckStatus.Missing : CheckStatus.Warning, $"{found}, below {minimum}", fix);
         return new PrerequisiteResult(name, CheckStatus.Ok, found.Length > 0 ? found : "present", "");
     }
 

@@ -457,9 +457,10 @@ public static class Prerequisites
             var psi = new ProcessStartInfo(file, args) { RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false, CreateNoWindow = true };
             using var p = Process.Start(psi);
             if (p is null) return null;
-            // Standard output is read asynchronously before waiting, so a full output pipe cannot
-            // stall the child while this waits for it to exit.
+            // Both streams are read asynchronously before waiting, so a full pipe cannot stall the
+            // child while this waits for it to exit; standard error is drained and dropped.
             var output = p.StandardOutput.ReadToEndAsync();
+            _ = p.StandardError.ReadToEndAsync();
             // A process still running after five seconds is killed with its child processes, and
             // null is returned.
             if (!p.WaitForExit(5000))
